@@ -61,11 +61,11 @@ static class InstallWordThaiDigits
         // that are empty or not rooted after expansion are skipped.
         foreach (var key in new[] { policyPath, userPath })
         {
-            var policy = Registry.GetValue(key, "STARTUP-PATH", "") as string;
-            if (string.IsNullOrWhiteSpace(policy))
+            var startupPath = Registry.GetValue(key, "STARTUP-PATH", "") as string;
+            if (string.IsNullOrWhiteSpace(startupPath))
                 continue;
 
-            var folder = Environment.ExpandEnvironmentVariables(policy.Trim().Trim('"'));
+            var folder = Environment.ExpandEnvironmentVariables(startupPath.Trim().Trim('"'));
             if (Path.IsPathRooted(folder))
                 return folder;
         }
